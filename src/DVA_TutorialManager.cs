@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Solvira;
+using PatientManager = Solvira.PatientManager;
 using Solvira.Device.Tracker;
 using Solvira.Geometry;
 using Solvira.Device.Haptics;

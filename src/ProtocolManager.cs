@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using Solvira;
+using PatientManager = Solvira.PatientManager;
 using System;
 using UnityEngine;
 using System.Linq;
@@ -439,7 +440,7 @@ public class ProtocolManager : Singleton<ProtocolManager>
         sva_character = UnityEngine.Random.Range((ushort)'A', (ushort)('Z' + 1));
 
         if (HeadMovements.Instance.calibrationDone)
-            OptotypeManager.DisplayFrame();
+            OptotypeManager.DisplayFrame(Variables.values.sva.visualAcuity);
         _state = State.Paused;
         sva_pauseDate = System.DateTime.Now;
 
@@ -468,7 +469,7 @@ public class ProtocolManager : Singleton<ProtocolManager>
             if (HeadMovements.Instance.calibrationDone && !ptt_optotypeDisplayed)
             {
                 OptotypeManager.DisplayOptotype(Variables.optotypeChoice, Variables.values.sva.visualAcuity, sva_rotation, sva_character);
-                OptotypeManager.DisplayFrame();
+                OptotypeManager.DisplayFrame(Variables.values.sva.visualAcuity);
                 ptt_optotypeDisplayed = true;
             }
 

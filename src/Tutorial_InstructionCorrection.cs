@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Solvira;
+using PatientManager = Solvira.PatientManager;
 using Solvira.Utility.UI;
 
 /// <summary>

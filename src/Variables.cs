@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Solvira;
+using PatientManager = Solvira.PatientManager;
 using UnityEngine;
 
 public class Variables : PersistentSingleton<Variables>

@@ -46,9 +46,8 @@ public class TablesManager : Singleton<TablesManager>
 		for (int j = 0; j < Variables.values.sva.rawResults.Count; j++)
 		{
 			TableCreator.Column column = new TableCreator.Column();
-			// This loop counts from 11, one higher than the row labels. Each column's values are
-			// therefore shifted by one row relative to the labels.
-			for (int num3 = 11; num3 >= -3; num3--)
+			// One value per row label, from 1.0 down to -0.3 logMAR.
+			for (int num3 = 10; num3 >= -3; num3--)
 			{
 				// Acuity is matched to the nearest tenth: 0.34 rounds to 3.
 				if ((float)num3 == Mathf.Round(Variables.values.sva.rawResults[j].visualAcuity * 10f))

@@ -356,17 +356,17 @@ public class Variables : PersistentSingleton<Variables>
                 {
                     leftVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_leftVelocity", 0f),
                     rightVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_rightVelocity", 0f),
-                    downVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_upVelocity", 0f),
-                    upVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_downVelocity", 0f),
+                    downVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_downVelocity", 0f),
+                    upVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_upVelocity", 0f),
                     leftTiltVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_leftTiltVelocity", 0f),
                     rightTiltVelocity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("gst_rightTiltVelocity", 0f)
                 },
                 dva = new Values.DVA()
                 {
-                    leftVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_upVisualAcuity", 0f),
-                    rightVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_downVisualAcuity", 0f),
-                    downVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_leftVisualAcuity", 0f),
-                    upVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_rightVisualAcuity", 0f),
+                    leftVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_leftVisualAcuity", 0f),
+                    rightVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_rightVisualAcuity", 0f),
+                    downVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_downVisualAcuity", 0f),
+                    upVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_upVisualAcuity", 0f),
                     leftTiltVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_leftTiltVisualAcuity", 0f),
                     rightTiltVisualAcuity = automaticTest?0f : PatientManager.GPv3.TryGetParameter<float>("dva_rightTiltVisualAcuity", 0f),
                 }

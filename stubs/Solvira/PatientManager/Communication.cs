@@ -60,8 +60,8 @@ namespace Solvira.PatientManager
             return Task.CompletedTask;
         }
 
-        // Host entry: reads the session (language, parameters, options, translations), marks the link
-        // established and raises OnInitialization. Results and listeners stay as they are.
+        // Host entry: reads the session (language, parameters, options, translations) at once; once the scene
+        // has started (its first Update), the link is marked established and OnInitialization raised once.
         public static void Open(string sessionPath, string messagesPath)
         {
             Dictionary<string, object> parameters = new Dictionary<string, object>();
@@ -110,8 +110,20 @@ namespace Solvira.PatientManager
             {
                 Communication.messagesPath = messagesPath;
             }
-            CommunicationEtablished = true;
-            OnInitialization.Invoke();
+            new GameObject("[Solvira] Link").AddComponent<Link>();
+        }
+
+        private class Link : MonoBehaviour
+        {
+            private void Update()
+            {
+                if (CommunicationEtablished)
+                {
+                    return;
+                }
+                CommunicationEtablished = true;
+                OnInitialization.Invoke();
+            }
         }
 
         // Host entry for a new run: forgets the session, the results and the listeners.

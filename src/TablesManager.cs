@@ -4,7 +4,7 @@ using UnityEngine;
 using Solvira;
 
 /// <summary>
-/// Fills the two result tables from recorded trials. Only GST uses table_1, for the opposite
+/// Fills the two result tables from recorded trials. GST and DVA use table_1 for the opposite
 /// direction.
 /// </summary>
 public class TablesManager : Singleton<TablesManager>
@@ -202,6 +202,48 @@ public class TablesManager : Singleton<TablesManager>
 			{
 				return;
 			}
+			ProtocolManager.Direction direction2 = direction + 1;
+			int num2 = Mathf.CeilToInt((float)(1 + Variables.values.dva.rawResults.Count) / 10f) * 10;
+			List<string> list = new List<string> { direction.ToString() };
+			for (int i = 0; i < num2; i++)
+			{
+				list.Add((i + 1).ToString("F0"));
+			}
+			// Acuity rows as in SVA_Table, from 1.0 down to -0.3 logMAR.
+			List<string> list2 = new List<string> { direction.ToString() };
+			for (int num3 = 10; num3 >= -3; num3--)
+			{
+				list2.Add(((float)num3 / 10f).ToString("F1") + " logMAR");
+			}
+			table_0.columns = new List<string>(list);
+			table_0.rows = new List<string>(list2);
+			table_0.data = DVA_Columns(direction);
+			list[0] = (list2[0] = direction2.ToString());
+			table_1.columns = list;
+			table_1.rows = list2;
+			table_1.data = DVA_Columns(direction2);
+			table_0.gameObject.SetActive(value: true);
+			table_0.Refresh();
+			table_1.gameObject.SetActive(value: true);
+			table_1.Refresh();
 		}
+	}
+
+	/// <summary>
+	/// One column per trial in the direction, marked at its acuity row: OK on success, X on failure.
+	/// </summary>
+	private List<TableCreator.Column> DVA_Columns(ProtocolManager.Direction direction)
+	{
+		List<TableCreator.Column> columns = new List<TableCreator.Column>();
+		foreach (Variables.Values.DVA.RawResult result in Variables.values.dva.rawResults.FindAll((Variables.Values.DVA.RawResult x) => x.direction == (int)direction))
+		{
+			TableCreator.Column column = new TableCreator.Column();
+			for (int num = 10; num >= -3; num--)
+			{
+				column.values.Add(((float)num == Mathf.Round(result.visualAcuity * 10f)) ? (result.result ? "<color=#00A000>OK</color>" : "<color=#880000>X</color>") : "");
+			}
+			columns.Add(column);
+		}
+		return columns;
 	}
 }

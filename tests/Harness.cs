@@ -91,6 +91,8 @@ public static class Harness
 
     public static string TextOf(string name) => Find(name).GetComponent<Text>().text;
 
+    public static string TextOf(string parent, string name) => Find(parent).transform.Find(name).GetComponent<Text>().text;
+
     public static List<JsonNode> SentMessages() =>
         File.Exists(Messages) ? File.ReadAllLines(Messages).Select(line => JsonNode.Parse(line)).ToList() : new List<JsonNode>();
 }

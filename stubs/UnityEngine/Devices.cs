@@ -90,7 +90,11 @@ namespace UnityEngine
     public class Display
     {
         /// <summary>Two monitors are plugged in, so dual-screen mode can start.</summary>
-        public static Display[] displays = { new Display { active = true }, new Display() };
+        public static Display[] displays;
+
+        static Display() => Reset();
+
+        internal static void Reset() => displays = new[] { new Display { active = true }, new Display() };
 
         public bool active;
         public int systemWidth = 1920;

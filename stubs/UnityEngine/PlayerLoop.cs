@@ -46,6 +46,10 @@ namespace UnityEngine
             Quitted = false;
             Application.ResetHandlers();
             Input.Reset();
+            Display.Reset();
+            Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+            QualitySettings.vSyncCount = 1;
+            Application.targetFrameRate = -1;
         }
 
         /// <summary>Runs build with messages held back, then wakes every active object in creation order.</summary>

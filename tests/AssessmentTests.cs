@@ -176,4 +176,23 @@ public class AssessmentTests
         Assert.Equal(0.5f, Variables.values.dva.leftVisualAcuity, 4);
         Assert.Equal(0f, Variables.values.dva.rightVisualAcuity);
     }
+
+    [Fact]
+    public void Job19_EditorAidsRemoveTheLastTestAndDrawTheCalibrationNodesForward()
+    {
+        Start(new { skip_tutorials_mode = true });
+        ProtocolManager.Instance.RemoveTestInList();
+        Assert.Equal("SVA,PTT,GST Y,GST X,DVA Y", TestList());
+        Do("key R");
+        Until(() => HeadMovements.Instance.calibrationDone, 4, "the head calibration");
+        Transform node = Solvira.Device.Tracker.TrackerManager.GetTracker(0).Find("calibration");
+        // The editor calls it on the selected node.
+        typeof(ForwardDrawer).GetMethod("OnDrawGizmosSelected", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(node.GetComponent<ForwardDrawer>(), null);
+        var line = Gizmos.lines.Single();
+        Assert.Equal(Color.blue, line.color);
+        Assert.Equal(node.position, line.from);
+        Assert.Equal(node.position + node.forward * 10, line.to);
+        // The node faces the screen tracker, 1.6 m away along the floor.
+        Assert.Equal(1f, node.forward.z, 3);
+    }
 }

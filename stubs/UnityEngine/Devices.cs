@@ -1,6 +1,7 @@
 // Stand-ins for the Unity engine's devices and assets: renderer, cameras, displays, screen, audio, gizmos,
 // XR management. Nothing is drawn or played; each keeps what it is given.
 using System.Collections;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -133,8 +134,10 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = Color.white;
 
-        /// <summary>Editor drawing: nothing is drawn outside the editor.</summary>
-        public static void DrawLine(Vector3 from, Vector3 to) { }
+        /// <summary>The lines drawn, with their color: nothing is drawn outside the editor.</summary>
+        public static readonly List<(Vector3 from, Vector3 to, Color color)> lines = new List<(Vector3, Vector3, Color)>();
+
+        public static void DrawLine(Vector3 from, Vector3 to) => lines.Add((from, to, color));
     }
 }
 

@@ -49,6 +49,7 @@ namespace UnityEngine
             Display.Reset();
             Screen.SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
             QualitySettings.vSyncCount = 1;
+            Gizmos.lines.Clear();
             Application.targetFrameRate = -1;
         }
 

@@ -51,8 +51,6 @@ namespace UnityEngine
             components.Add(new Transform { owner = this });
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform => (Transform)components[0];
 
         public GameObject gameObject => this;

@@ -39,7 +39,10 @@ public static class Program
         TimeSpan last = clock.Elapsed;
         while (!PlayerLoop.Quitted)
         {
-            if (lines.TryDequeue(out string command))
+            TimeSpan now = clock.Elapsed;
+            PlayerLoop.Frame((float)(now - last).TotalSeconds);
+            last = now;
+            if (!PlayerLoop.Quitted && lines.TryDequeue(out string command))
             {
                 try
                 {
@@ -50,9 +53,6 @@ public static class Program
                     UnityEngine.Debug.LogException(exception);
                 }
             }
-            TimeSpan now = clock.Elapsed;
-            PlayerLoop.Frame((float)(now - last).TotalSeconds);
-            last = now;
             double rest = FrameSeconds - (clock.Elapsed - now).TotalSeconds;
             if (rest > 0)
             {

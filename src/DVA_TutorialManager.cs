@@ -133,9 +133,7 @@ public class DVA_TutorialManager : TutorialManager
             // Instruction panels are indexed by State value, so the step position is translated
             // through remappedStepIndex.
             instructions[i].SetActive(i == remappedStepIndex[stepIndex]);
-            // This compares the raw step position, not the remapped one, so the rebuilt panel can
-            // differ from the active one.
-            if (i == stepIndex)
+            if (i == remappedStepIndex[stepIndex])
             {
                 LayoutRebuilder.ForceRebuildLayoutImmediate(instructions[i].GetComponent<RectTransform>());
             }

@@ -247,6 +247,9 @@ public class HeadMovements : Singleton<HeadMovements>
     {
 
         calibrationDone = false;
+        // Samples taken against the old reference would make a false speed spike with the new one.
+        _angles_tracker_1.Clear();
+        _angles_tracker_2.Clear();
 
         _calibrationWatch.Start();
     }

@@ -126,6 +126,9 @@ public class ProtocolManager : Singleton<ProtocolManager>
     /// </summary>
     private void Update()
     {
+        // The engine's quit must be called on the main thread, once WantsToQuit's sends are done.
+        if (_dataSent) Application.Quit();
+
         // The message timer stops at 30 s so it cannot grow without limit while the application is
         // idle.
         if (_timeSinceLastMessage < 30000f) _timeSinceLastMessage += Time.deltaTime * 1000;
@@ -377,19 +380,23 @@ public class ProtocolManager : Singleton<ProtocolManager>
     {
         Debug.Log("Quit has been triggered");
         // Quit is refused once so the parameters, the results and the session-generation request
-        // can be sent first, in that order. After sending, the task calls Quit again, and this
-        // time _dataSent lets the quit go through. If no test has ended, saveResults stays false
-        // and the application quits without sending.
+        // can be sent first, in that order. After sending, Update calls Quit again on the main
+        // thread, and this time _dataSent lets the quit go through. A failed send is logged and
+        // the quit still goes on. If no test has ended, saveResults stays false and the
+        // application quits without sending.
         if (!_dataSent && PersistentSingleton<Variables>.Instance.saveResults)
         {
             // The sends run on a thread-pool task, not the Unity main thread.
             Task.Run(async () =>
             {
-                await PatientManager.Communication.Send("parameter@update", PatientManager.GPv3.GetParameterTuples());
-                await PatientManager.Communication.Send("result@update", PatientManager.GPv3.GetResultTuples());
-                await PatientManager.Communication.Send("action@session.generate");
+                try
+                {
+                    await PatientManager.Communication.Send("parameter@update", PatientManager.GPv3.GetParameterTuples());
+                    await PatientManager.Communication.Send("result@update", PatientManager.GPv3.GetResultTuples());
+                    await PatientManager.Communication.Send("action@session.generate");
+                }
+                catch (Exception e) { Debug.LogException(e); }
                 _dataSent = true;
-                Application.Quit();
             });
             return false;
         }
@@ -519,14 +526,14 @@ public class ProtocolManager : Singleton<ProtocolManager>
     private bool SVA_EndConditionReached()
     {
         // SVA ends at the first acuity level where three successes have been recorded. That level
-        // then becomes the final acuity. Float levels are used as dictionary keys exactly as
-        // stored, so drift from the ±0.1 steps can split one level into separate keys.
-        Dictionary<float, int> successCounter = new Dictionary<float, int>();
+        // then becomes the final acuity. Levels are counted in tenths of logMAR, so float drift
+        // from the ±0.1 steps does not split one level into separate keys.
+        Dictionary<int, int> successCounter = new Dictionary<int, int>();
         foreach (var result in Variables.values.sva.rawResults)
         {
-            if (!successCounter.ContainsKey(result.visualAcuity)) successCounter.Add(result.visualAcuity, 0);
-            if (result.IsSucess()) ++successCounter[result.visualAcuity];
-            if (successCounter[result.visualAcuity] >= 3)
+            if (!successCounter.ContainsKey(Mathf.RoundToInt(result.visualAcuity * 10))) successCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
+            if (result.IsSucess()) ++successCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
+            if (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] >= 3)
             {
                 Variables.values.sva.visualAcuity = result.visualAcuity;
                 return true;
@@ -1587,36 +1594,31 @@ public class ProtocolManager : Singleton<ProtocolManager>
     private bool DVA_EndConditionReached_Dir(Direction dir)
     {
         var rawResultsOfDir = Variables.values.dva.rawResults.FindAll(x => x.direction == (int)dir);
-        // Four failures among the last five results end the direction. Before returning, the last
-        // result for the direction is rewritten as a success. This check runs on every frame
-        // through DVA_EndConditionReached, so the rewrite is repeated.
+        // Four failures among the last five results end the direction.
         var lastValues = rawResultsOfDir.Count > 0 ? rawResultsOfDir.GetRange(rawResultsOfDir.Count - Mathf.Clamp(rawResultsOfDir.Count, 0, 5), Mathf.Clamp(rawResultsOfDir.Count, 0, 5)) : new List<Variables.Values.DVA.RawResult>();
         if (lastValues.Count >= 4 && lastValues.FindAll(result => !result.IsSuccess()).Count >= 4)
         {
-            rawResultsOfDir.Last().result = true;
-
             return true;
         }
 
-        Dictionary<string, int> successCounter = new Dictionary<string, int>();
-        Dictionary<string, int> failCounter = new Dictionary<string, int>();
+        Dictionary<int, int> successCounter = new Dictionary<int, int>();
+        Dictionary<int, int> failCounter = new Dictionary<int, int>();
         foreach (var result in rawResultsOfDir)
         {
-            // Acuities are grouped by their one-decimal text, so float drift from repeated ±0.1
-            // steps, such as 0.3000001 against 0.3, does not split a level. The text uses the
-            // current culture's decimal separator.
-            if (!successCounter.ContainsKey(result.visualAcuity.ToString("0.0")))
+            // Acuities are grouped in tenths of logMAR, so float drift from repeated ±0.1 steps,
+            // such as 0.3000001 against 0.3 or -0.00000001 against 0, does not split a level.
+            if (!successCounter.ContainsKey(Mathf.RoundToInt(result.visualAcuity * 10)))
             {
-                successCounter.Add(result.visualAcuity.ToString("0.0"), 0);
-                failCounter.Add(result.visualAcuity.ToString("0.0"), 0);
+                successCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
+                failCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
             }
 
-            if (result.IsSuccess()) ++successCounter[result.visualAcuity.ToString("0.0")];
-            else ++failCounter[result.visualAcuity.ToString("0.0")];
+            if (result.IsSuccess()) ++successCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
+            else ++failCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
 
-            int successRatio = Mathf.FloorToInt(100 * (successCounter[result.visualAcuity.ToString("0.0")] / 5f));
-            int failRatio = Mathf.FloorToInt(100 * (failCounter[result.visualAcuity.ToString("0.0")] / 5f));
-            if ((100 - failRatio) <= 40 && (successCounter[result.visualAcuity.ToString("0.0")] + failCounter[result.visualAcuity.ToString("0.0")]) >= 5)
+            int successRatio = Mathf.FloorToInt(100 * (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] / 5f));
+            int failRatio = Mathf.FloorToInt(100 * (failCounter[Mathf.RoundToInt(result.visualAcuity * 10)] / 5f));
+            if ((100 - failRatio) <= 40 && (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] + failCounter[Mathf.RoundToInt(result.visualAcuity * 10)]) >= 5)
                 return true;
             else if (successRatio >= 60)
             {
@@ -1819,9 +1821,8 @@ public class ProtocolManager : Singleton<ProtocolManager>
 
 
         // Arrow answers only apply to oriented optotypes. Each arrow matches one rotation: left to
-        // 180, right to 0, down to 270 and up to 90. The buffered answer is cleared only in this
-        // branch, so with Alpha optotypes a buffered 0 or 1 stays set and fires again on every
-        // later call.
+        // 180, right to 0, down to 270 and up to 90. The buffered answer is then cleared, whatever
+        // the optotype.
         if (Variables.optotypeChoice != OptotypeManager.OptotypeType.Alpha)
         {
             if (previousAnswer == 2 || Input.GetKeyDown(KeyCode.LeftArrow) || Input.GetKeyDown(KeyCode.JoystickButton2))
@@ -1844,9 +1845,9 @@ public class ProtocolManager : Singleton<ProtocolManager>
                 if (rotation == 90f) callback_valid();
                 else callback_invalid();
             }
-
-            previousAnswer = -1;
         }
+
+        previousAnswer = -1;
     }
 
     /// <summary>

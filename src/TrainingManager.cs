@@ -253,11 +253,6 @@ public class TrainingManager : Singleton<TrainingManager>
         if (_timeOffset > 0)
             _trainingTimeElased += Time.deltaTime;
 
-        // After the lead-in this second update also runs, so near the centre a valid frame adds
-        // two deltas and an invalid one subtracts two.
-        if (_timeOffset >= 0)
-            _trainingScore = Mathf.Clamp(isValid ? _trainingScore + Time.deltaTime : _trainingScore - Time.deltaTime, 0, successDuration);
-
         // Hysteresis: the score must reach 3 to become valid and fall to 2 or below to fail, so it
         // does not flicker around one threshold. Each event fires only on a change of state.
         if (_trainingScore >= successDuration)

@@ -128,6 +128,7 @@ public class UIManager : Solvira.Singleton<UIManager>
         tutorial_ptt.SetActive(false);
         tutorial_gst.SetActive(false);
         tutorial_dva.SetActive(false);
+        if (_duplicatedTutorial) DestroyImmediate(_duplicatedTutorial);
         // Every tutorial panel is hidden before this early return, so skip mode still clears any
         // tutorial already open. Passing true shows the tutorial even when skip mode is on.
         if (skip_tutorial && !ignore_skipping_mode) return;
@@ -175,7 +176,7 @@ public class UIManager : Solvira.Singleton<UIManager>
             SetAnswerSelectorOptotype();
 
         }
-        // The copy made in OpenTutorial is destroyed only once every tutorial panel is hidden, so
+        // The copy made in OpenTutorial is destroyed once every tutorial panel is hidden, so
         // closing the operator's panel also removes the patient-screen copy on the next frame.
         if (_duplicatedTutorial && !tutorial_sva.activeSelf && !tutorial_ptt.activeSelf && !tutorial_gst.activeSelf && !tutorial_dva.activeSelf)
         {

@@ -106,6 +106,13 @@ public class AssessmentTests
         Assert.Equal("<color=#00A000>OK</color>", TextOf("text_5_8"));
         Assert.Equal("", TextOf("text_1_9"));
         Until(() => PlayerLoop.Quitted, 3, "the quit after the last test");
+
+        // From -0.2 the steps down and back up leave -0.2 with float drift; its three successes still end SVA.
+        Start(new { skip_tutorials_mode = true, enable_ptt = false, enable_gst = false, enable_dva = false, sva_visualAcuity = -0.2 });
+        StartFirstTest();
+        foreach (string key in new[] { "Return", "Backspace", "Return", "Backspace", "Return" }) AnswerSva(key);
+        Until(() => PlayerLoop.Quitted, 3, "the quit after three successes at -0.2");
+        Assert.Equal(-0.2f, Variables.values.sva.visualAcuity, 4);
     }
 
     [Fact]
@@ -132,6 +139,17 @@ public class AssessmentTests
         Assert.Equal("<color=#00A000>OK</color>", TextOf("text_1_7"));
         Assert.Equal("<color=#880000>X</color>", TextOf("text_2_8"));
         Until(() => PlayerLoop.Quitted, 3, "the quit after the last test");
+
+        // A letter answered while it shows counts once: the next pause waits for its own answer.
+        Start(new { skip_tutorials_mode = true, enable_sva = false, enable_gst = false, enable_dva = false, optotype_choice = 2 });
+        StartFirstTest();
+        Until(() => Shown("optotype_alpha"), 3, "the letter");
+        Do("key Return");
+        Until(() => Variables.values.ptt.rawResults.Count == 1, 2, "the buffered answer");
+        Until(() => ProtocolManager.Instance._state == ProtocolManager.State.Paused, 4, "the second pause");
+        Steps(3);
+        Assert.Single(Variables.values.ptt.rawResults);
+        Assert.Equal(ProtocolManager.State.Paused, ProtocolManager.Instance._state);
     }
 
     [Fact]

@@ -70,6 +70,10 @@ public class MovementTests
         Assert.Equal(10, ProtocolManager.Instance.gst_targetVelocity_0);
 
         Do("head Y 30 1");
+        var training = System.Diagnostics.Stopwatch.StartNew();
+        Until(() => TrainingManager.Instance.IsTrainingValid(), 6, "a valid training");
+        // Past the lead-in, the training is valid after three seconds at the target velocity.
+        Assert.True(training.Elapsed.TotalSeconds >= 2.9, "valid after " + training.Elapsed.TotalSeconds + " s");
         Answer("Return");
         Assert.Equal(90, ProtocolManager.Instance.gst_targetVelocity_0);
         Assert.Equal(50, ProtocolManager.Instance.gst_targetVelocity_1);
@@ -126,21 +130,20 @@ public class MovementTests
         Steps(3);
 
         var raw = Variables.values.dva.rawResults;
-        // Three successes at one acuity end the left side; four failures in the last five end the right one,
-        // its last trial then counted as a success.
+        // Three successes at one acuity end the left side; four failures in the last five end the right one.
         Assert.Equal("0.0,-0.1,0.0,-0.1,0.0|0.0,0.1,0.2,0.3", string.Join(",", raw.Take(5).Select(r => r.visualAcuity.ToString("0.0"))) + "|" + string.Join(",", raw.Skip(5).Select(r => r.visualAcuity.ToString("0.0"))));
-        Assert.Equal("True,False,True,False,True|False,False,False,True", string.Join(",", raw.Take(5).Select(r => r.result)) + "|" + string.Join(",", raw.Skip(5).Select(r => r.result)));
+        Assert.Equal("True,False,True,False,True|False,False,False,False", string.Join(",", raw.Take(5).Select(r => r.result)) + "|" + string.Join(",", raw.Skip(5).Select(r => r.result)));
         Assert.Equal(0f, Result("dva_leftVisualAcuity"), 4);
-        Assert.Equal(0.3f, Result("dva_rightVisualAcuity"), 4);
+        Assert.Equal(0f, Result("dva_rightVisualAcuity"), 4);
         Assert.Equal(0.3f, Result("dva_leftLoss"), 4);
-        Assert.Equal(0f, Result("dva_rightLoss"), 4);
-        Assert.Equal(-1f, Result("dva_horizontalLossSymmetry"), 3);
+        Assert.Equal(0.3f, Result("dva_rightLoss"), 4);
+        Assert.Equal(0f, Result("dva_horizontalLossSymmetry"), 3);
         Assert.Equal("Left", TextOf("table_0", "text_0_0"));
         Assert.Equal("0.0 logMAR", TextOf("table_0", "text_0_11"));
         Assert.Equal("<color=#00A000>OK</color>", TextOf("table_0", "text_1_11"));
         Assert.Equal("<color=#880000>X</color>", TextOf("table_0", "text_2_12"));
         Assert.Equal("Right", TextOf("table_1", "text_0_0"));
-        Assert.Equal("<color=#00A000>OK</color>", TextOf("table_1", "text_4_8"));
+        Assert.Equal("<color=#880000>X</color>", TextOf("table_1", "text_4_8"));
         Assert.Equal("<color=#880000>X</color>", TextOf("table_1", "text_1_11"));
         Until(() => PlayerLoop.Quitted, 3, "the quit after the last test");
     }

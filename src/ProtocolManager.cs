@@ -531,9 +531,10 @@ public class ProtocolManager : Singleton<ProtocolManager>
         Dictionary<int, int> successCounter = new Dictionary<int, int>();
         foreach (var result in Variables.values.sva.rawResults)
         {
-            if (!successCounter.ContainsKey(Mathf.RoundToInt(result.visualAcuity * 10))) successCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
-            if (result.IsSucess()) ++successCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
-            if (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] >= 3)
+            int level = Mathf.RoundToInt(result.visualAcuity * 10);
+            if (!successCounter.ContainsKey(level)) successCounter.Add(level, 0);
+            if (result.IsSucess()) ++successCounter[level];
+            if (successCounter[level] >= 3)
             {
                 Variables.values.sva.visualAcuity = result.visualAcuity;
                 return true;
@@ -1607,18 +1608,19 @@ public class ProtocolManager : Singleton<ProtocolManager>
         {
             // Acuities are grouped in tenths of logMAR, so float drift from repeated ±0.1 steps,
             // such as 0.3000001 against 0.3 or -0.00000001 against 0, does not split a level.
-            if (!successCounter.ContainsKey(Mathf.RoundToInt(result.visualAcuity * 10)))
+            int level = Mathf.RoundToInt(result.visualAcuity * 10);
+            if (!successCounter.ContainsKey(level))
             {
-                successCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
-                failCounter.Add(Mathf.RoundToInt(result.visualAcuity * 10), 0);
+                successCounter.Add(level, 0);
+                failCounter.Add(level, 0);
             }
 
-            if (result.IsSuccess()) ++successCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
-            else ++failCounter[Mathf.RoundToInt(result.visualAcuity * 10)];
+            if (result.IsSuccess()) ++successCounter[level];
+            else ++failCounter[level];
 
-            int successRatio = Mathf.FloorToInt(100 * (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] / 5f));
-            int failRatio = Mathf.FloorToInt(100 * (failCounter[Mathf.RoundToInt(result.visualAcuity * 10)] / 5f));
-            if ((100 - failRatio) <= 40 && (successCounter[Mathf.RoundToInt(result.visualAcuity * 10)] + failCounter[Mathf.RoundToInt(result.visualAcuity * 10)]) >= 5)
+            int successRatio = Mathf.FloorToInt(100 * (successCounter[level] / 5f));
+            int failRatio = Mathf.FloorToInt(100 * (failCounter[level] / 5f));
+            if ((100 - failRatio) <= 40 && (successCounter[level] + failCounter[level]) >= 5)
                 return true;
             else if (successRatio >= 60)
             {
